@@ -239,24 +239,30 @@ namespace RENNOTIA.Sys.Console.Process
         {
             StringBuilder chars = new StringBuilder(200);
             int linecount = 0;
-            int tempChar;
+            char[] buffer = new char[4096];
+            int read;
             bool lastCharNewLine = false;
-            while ((tempChar = reader.Read()) >= 0)
+            // One Read(char[]) returns what has arrived so far. Peek is no use here: on a pipe it
+            // waits for more to arrive, which held each batch back until the next one.
+            while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
             {
-                char ch = (char)tempChar;
-                if (ch == '\n')
+                for (int i = 0; i < read; ++i)
                 {
-                    chars.Append(Environment.NewLine);
-                    ++linecount;
-                    lastCharNewLine = true;
+                    char ch = buffer[i];
+                    if (ch == '\n')
+                    {
+                        chars.Append(Environment.NewLine);
+                        ++linecount;
+                        lastCharNewLine = true;
+                    }
+                    else if (ch != '\r')
+                        chars.Append(ch);
                 }
-                else if (ch != '\r')
-                    chars.Append(ch);
 
                 var handler = outputEvent;
-                // Lines are batched until a newline is followed by Peek returning -1. For "x\ny\n"
-                // delivered at once, one event carries both lines with a count of 2.
-                if (lastCharNewLine && reader.Peek() < 0 && handler != null)
+                // Lines are batched until a newline is followed by the end of what has arrived. For
+                // "x\ny\n" delivered at once, one event carries both lines with a count of 2.
+                if (lastCharNewLine && handler != null)
                 {
                     handler(this, new LineOutputEvent(chars.ToString(), context, linecount));
                     chars.Clear();
