@@ -7,8 +7,8 @@ namespace RENNOTIA.Sys.Console.Example
     // A wrapper for sh: each command goes to its standard input as one line.
     public class ShellWrapper : ProcessWrapperBase
     {
-        public ShellWrapper()
-            : base(new ProcessStartInfo("sh"))
+        public ShellWrapper(string arguments = "", char promptChar = '>')
+            : base(new ProcessStartInfo("sh", arguments), promptChar)
         {
         }
 

@@ -1,43 +1,22 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using RENNOTIA.Sys.Console.Command;
+using RENNOTIA.Sys.Console.Example;
 using RENNOTIA.Sys.Console.Process;
 using Xunit;
 
 namespace RENNOTIA.Sys.Console.Tests
 {
-    // Runs sh -c with the given script; commands go to its standard input as lines.
-    public class ShWrapper : ProcessWrapperBase
+    public class FirstNamedWrapper : ShellWrapper
     {
-        public ShWrapper(string script, char promptChar = '>')
-            : base(new ProcessStartInfo("sh", string.Format("-c \"{0}\"", script)), promptChar)
-        {
-        }
-
-        public override StateChange SendCommand(CommandHistory.Entry entry)
-        {
-            Process.StandardInput.WriteLine(entry.CommandLine);
-            Process.StandardInput.Flush();
-            return StateChange.None;
-        }
-
-        public override void SendClose()
-        {
-            Process.StandardInput.Close();
-        }
+        public FirstNamedWrapper() : base("-c \"true\"") { }
     }
 
-    public class FirstNamedWrapper : ShWrapper
+    public class SecondNamedWrapper : ShellWrapper
     {
-        public FirstNamedWrapper() : base("true") { }
-    }
-
-    public class SecondNamedWrapper : ShWrapper
-    {
-        public SecondNamedWrapper() : base("true") { }
+        public SecondNamedWrapper() : base("-c \"true\"") { }
     }
 
     public class ProcessWrapperBaseTests
@@ -54,6 +33,12 @@ namespace RENNOTIA.Sys.Console.Tests
             return events;
         }
 
+        // The README's example wrapper, running sh -c with the given script.
+        private static ShellWrapper Sh(string script, char promptChar = '>')
+        {
+            return new ShellWrapper(string.Format("-c \"{0}\"", script), promptChar);
+        }
+
         private static LineOutputEvent Next(BlockingCollection<LineOutputEvent> events)
         {
             LineOutputEvent e;
@@ -64,7 +49,7 @@ namespace RENNOTIA.Sys.Console.Tests
         [Fact]
         public void Start_RunsProgramWithRedirectedStreamsAndUtf8()
         {
-            var wrapper = new ShWrapper("printf '\\303\\251\\n'; exit 3");
+            var wrapper = Sh("printf '\\303\\251\\n'; exit 3");
             var e = Next(Run(wrapper));
             Assert.Equal("é" + NL, e.Text);
             Assert.True(wrapper.Process.WaitForExit(10000));
@@ -74,7 +59,7 @@ namespace RENNOTIA.Sys.Console.Tests
         [Fact]
         public void Output_OneEventPerLineWithoutCarriageReturn()
         {
-            var events = Run(new ShWrapper("printf 'a\\r\\nb\\n'"));
+            var events = Run(Sh("printf 'a\\r\\nb\\n'"));
             foreach (string text in new[] { "a", "b" })
             {
                 var e = Next(events);
@@ -92,7 +77,7 @@ namespace RENNOTIA.Sys.Console.Tests
         [InlineData("<x$ y\\n", '$', new[] { "<x$|0", " y\n|1" })]
         public void Prompt_DeliversFragmentAtFirstPromptChar(string output, char prompt, string[] expected)
         {
-            var events = Run(new ShWrapper(string.Format("printf '{0}'", output), prompt));
+            var events = Run(Sh(string.Format("printf '{0}'", output), prompt));
             foreach (string item in expected)
             {
                 var e = Next(events);
@@ -107,7 +92,7 @@ namespace RENNOTIA.Sys.Console.Tests
         [InlineData("printf 'x\\n' >&2; sleep 0.3; printf 'y\\n' >&2", new[] { 1, 1 })]
         public void Error_BatchesLinesThatArriveTogether(string script, int[] counts)
         {
-            var events = Run(new ShWrapper(script));
+            var events = Run(Sh(script));
             string text = string.Empty;
             foreach (int count in counts)
             {
@@ -122,7 +107,7 @@ namespace RENNOTIA.Sys.Console.Tests
         [Fact]
         public void OnOutput_SubscribeAndUnsubscribeFromManyThreads()
         {
-            IProcessWrapper wrapper = new ShWrapper("echo line");
+            IProcessWrapper wrapper = Sh("echo line");
             int calls = 0;
             var handlers = new EventHandler<LineOutputEvent>[64];
             for (int i = 0; i < handlers.Length; ++i)
@@ -149,7 +134,7 @@ namespace RENNOTIA.Sys.Console.Tests
         [Fact]
         public void SendCommand_ThenClose_OutputAndErrorComeBack()
         {
-            var wrapper = new ShWrapper("sh");
+            var wrapper = new ShellWrapper();
             var events = Run(wrapper);
             wrapper.SendCommand(new CommandHistory.Entry("echo hi"));
             var e = Next(events);
