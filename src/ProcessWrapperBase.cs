@@ -233,6 +233,13 @@ namespace RENNOTIA.Sys.Console.Process
                     cLine = 0;
                 }
             }
+
+            // At the end of the stream, lines still held and an unfinished last line go out as
+            // finished lines; else the program's last line would be lost.
+            var lastHandler = outputEvent;
+            if (cLine < outputLines.Count && outputLines[cLine].Length > 0) ++cLine;
+            for (int i = 0; lastHandler != null && i < cLine; ++i)
+                lastHandler(this, new LineOutputEvent(outputLines[i].ToString(), context, 1));
         }
 
         private void ReadErrorStream(StreamReader reader, OutputKind context)
@@ -256,7 +263,10 @@ namespace RENNOTIA.Sys.Console.Process
                         lastCharNewLine = true;
                     }
                     else if (ch != '\r')
+                    {
                         chars.Append(ch);
+                        lastCharNewLine = false;
+                    }
                 }
 
                 var handler = outputEvent;
@@ -270,6 +280,12 @@ namespace RENNOTIA.Sys.Console.Process
                     lastCharNewLine = false;
                 }
             }
+
+            // At the end of the stream, what is still held goes out; an unfinished last line
+            // counts as a line.
+            var lastHandler = outputEvent;
+            if (lastHandler != null && chars.Length > 0)
+                lastHandler(this, new LineOutputEvent(chars.ToString(), context, linecount + (lastCharNewLine ? 0 : 1)));
         }
     }
 }

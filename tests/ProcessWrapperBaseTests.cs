@@ -59,11 +59,12 @@ namespace RENNOTIA.Sys.Console.Tests
         [Fact]
         public void Output_OneEventPerLineWithoutCarriageReturn()
         {
-            var events = Run(Sh("printf 'a\\r\\nb\\n'"));
-            foreach (string text in new[] { "a", "b" })
+            // A last line without a newline is delivered at the end of the stream.
+            var events = Run(Sh("printf 'a\\r\\nb\\nc'"));
+            foreach (string text in new[] { "a" + NL, "b" + NL, "c" })
             {
                 var e = Next(events);
-                Assert.Equal(text + NL, e.Text);
+                Assert.Equal(text, e.Text);
                 Assert.Equal(OutputKind.Output, e.Kind);
                 Assert.Equal(1, e.LineCount);
             }
@@ -90,7 +91,8 @@ namespace RENNOTIA.Sys.Console.Tests
         [Theory]
         [InlineData("printf 'x\\ny\\n' >&2", new[] { 2 })]
         [InlineData("printf 'x\\n' >&2; sleep 0.3; printf 'y\\n' >&2", new[] { 1, 1 })]
-        public void Error_BatchesLinesThatArriveTogether(string script, int[] counts)
+        [InlineData("printf 'x\\ny' >&2", new[] { 2 }, false)]
+        public void Error_BatchesLinesThatArriveTogether(string script, int[] counts, bool newlineAtEnd = true)
         {
             var events = Run(Sh(script));
             string text = string.Empty;
@@ -101,7 +103,7 @@ namespace RENNOTIA.Sys.Console.Tests
                 Assert.Equal(count, e.LineCount);
                 text += e.Text;
             }
-            Assert.Equal("x" + NL + "y" + NL, text);
+            Assert.Equal("x" + NL + "y" + (newlineAtEnd ? NL : string.Empty), text);
         }
 
         [Fact]
