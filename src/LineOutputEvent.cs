@@ -26,7 +26,8 @@ namespace RENNOTIA.Sys.Console.Process
             }
         }
 
-        // 0 for a prompt fragment, else the number of finished lines in Text.
+        // 0 for a prompt fragment, else the number of lines in Text; a last line that the end of
+        // the stream cut short counts as one.
         public int LineCount
         {
             get
