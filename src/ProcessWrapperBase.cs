@@ -155,8 +155,8 @@ namespace RENNOTIA.Sys.Console.Process
             this.Process = System.Diagnostics.Process.Start(StartInfo);
             // One reader thread per OutputKind value; ReadStream throws for any value without a
             // case, so a new enum member needs a matching case.
-            foreach (OutputKind v in Enum.GetValues(typeof(OutputKind)))
-                new Thread(ReadStream).Start(v);
+            foreach (OutputKind kind in Enum.GetValues(typeof(OutputKind)))
+                new Thread(ReadStream).Start(kind);
         }
 
         private void ReadStream(object threadParam)
@@ -225,10 +225,10 @@ namespace RENNOTIA.Sys.Console.Process
                     // goes out at the newline, then ">" alone at the prompt.
                     for (int i = 0; i < cLine + (endReached ? 1 : 0); ++i)
                     {
-                        StringBuilder temp = outputLines[i];
+                        StringBuilder line = outputLines[i];
                         // The last argument is 0 for a prompt fragment and 1 for a finished line.
-                        handler(this, new LineOutputEvent(temp.ToString(), context, endReached ? 0 : 1));
-                        temp.Clear();
+                        handler(this, new LineOutputEvent(line.ToString(), context, endReached ? 0 : 1));
+                        line.Clear();
                     }
                     cLine = 0;
                 }
